@@ -44,7 +44,13 @@ namespace SpearCombo
         /// <summary>Catmull-Rom over the captured points.</summary>
         internal static Vector3 Sample(float u)
         {
-            int n = T.Length;
+            return Sample(H, S, B, u);
+        }
+
+        /// <summary>Catmull-Rom over the given points; S and B must hold as many entries as H.</summary>
+        internal static Vector3 Sample(float[] H, float[] S, float[] B, float u)
+        {
+            int n = H.Length;
             if (n == 0) return Vector3.zero;
             if (n == 1) return new Vector3(S[0], H[0], B[0]);
 

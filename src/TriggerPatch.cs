@@ -56,9 +56,9 @@ namespace SpearCombo
                 // The clips are swapped in this prefix, before the game sets the trigger, so the
                 // host state opens on our clip.
                 if (Refs.AnimatorOf != null)
-                    CustomClips.Apply(Refs.AnimatorOf(__instance), guard: true,
-                        leftEmpty: LeftHandEmpty(__instance), newThrow: false,
-                        leftTorch: LeftHandTorch(__instance), guardStyle: true);
+                    CustomClips.Apply(Refs.AnimatorOf(__instance), on: true,
+                        freeHand: LeftHandEmpty(__instance), throwing: false,
+                        torch: LeftHandTorch(__instance), guard: true);
                 // Pending is keyed by the mapped host name, because that is the trigger the
                 // animator actually holds. The raw name only goes to the log.
                 NotePending(__instance, gst, name, gLevel, raw);
@@ -80,9 +80,9 @@ namespace SpearCombo
                 }
                 ComboState.BeginSpecial(__instance, sLevel);
                 if (Refs.AnimatorOf != null)
-                    CustomClips.Apply(Refs.AnimatorOf(__instance), guard: true,
-                        leftEmpty: LeftHandEmpty(__instance), newThrow: false,
-                        leftTorch: LeftHandTorch(__instance), guardStyle: false);
+                    CustomClips.Apply(Refs.AnimatorOf(__instance), on: true,
+                        freeHand: LeftHandEmpty(__instance), throwing: false,
+                        torch: LeftHandTorch(__instance), guard: false);
                 // The game then sets the host trigger, which now plays the special clip.
                 name = Plugin.SpecialHost(sLevel);
                 return;
@@ -109,9 +109,9 @@ namespace SpearCombo
                 cst.LastComboName = raw;
                 cst.LastComboAt = Time.time;
                 if (Refs.AnimatorOf != null)
-                    CustomClips.Apply(Refs.AnimatorOf(__instance), guard: true,
-                        leftEmpty: LeftHandEmpty(__instance), newThrow: false,
-                        leftTorch: LeftHandTorch(__instance), guardStyle: false);
+                    CustomClips.Apply(Refs.AnimatorOf(__instance), on: true,
+                        freeHand: LeftHandEmpty(__instance), throwing: false,
+                        torch: LeftHandTorch(__instance), guard: false);
                 NotePending(__instance, cst, name, cLevel, raw);
                 return;
             }
@@ -139,7 +139,7 @@ namespace SpearCombo
                 // Without the throw clip this falls through to the plain throw handling below.
                 if (CustomClips.Clip(jumpName) != null)
                 {
-                    // In order: guard, leftEmpty, newThrow, leftTorch, guardStyle.
+                    // In order: on, freeHand, throwing, torch, guard.
                     CustomClips.Apply(Refs.AnimatorOf(__instance), true, freeThrow, true,
                         LeftHandTorch(__instance), false);
                     ComboState.Throw(__instance);
