@@ -109,7 +109,7 @@ public static class VideoHit
     private static float Curve(float t, float hit, float length)
     {
         if (t < GripStart) return NoGrip;
-        // Example: SpearL1 (hit 0.2, length 0.4) at t=0.35 gives min(1.9, 0.5) = 0.5.
+        // Example: SpearL1 (hit 0.2, length 0.35) at t=0.3 gives min(1.59, 0.5) = 0.5.
         return Clamp01(Math.Min((t - GripStart) / (hit - GripStart), (length - t) / GripFall));
     }
 

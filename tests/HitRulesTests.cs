@@ -146,3 +146,20 @@ public class TossPathJumpTests
         Assert.Equal(e.z, v.z);
     }
 }
+
+/// <summary>The bend's limits and its sync step.</summary>
+public class AimMathTests
+{
+    [Theory]
+    [InlineData(0.2f, 11.54f)]   // within the limits
+    [InlineData(0.5f, 20f)]      // 30 degrees up, limited to MaxBendUp
+    [InlineData(-1f, -35f)]      // straight down, limited to MaxBendDown
+    [InlineData(1.5f, 20f)]      // a slightly long vector gives no NaN
+    public void PitchIsLimited(float lookY, float degrees) => Assert.Equal(degrees, AimMath.Pitch(lookY), 2);
+
+    [Theory]
+    [InlineData(0f, 0.9f, false)]
+    [InlineData(0f, 1f, true)]
+    [InlineData(0.6f, 0f, true)]   // back to zero is sent once to clear it
+    public void SyncsOnAStepOrBackToZero(float sent, float now, bool sync) => Assert.Equal(sync, AimMath.ShouldSync(sent, now));
+}
