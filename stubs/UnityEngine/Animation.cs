@@ -196,7 +196,6 @@ namespace UnityEngine
         public void SetTrigger(string name) => Set(StringToHash(name), 1f, AnimatorControllerParameterType.Trigger);
         public void ResetTrigger(string name) => Set(StringToHash(name), 0f, AnimatorControllerParameterType.Trigger);
         public void SetBool(int id, bool v) => Set(id, v ? 1f : 0f, AnimatorControllerParameterType.Bool);
-        public void SetBool(string name, bool v) => SetBool(StringToHash(name), v);
         public bool GetBool(int id) => Get(id) != 0f;
         public bool GetBool(string name) => GetBool(StringToHash(name));
         public void SetFloat(int id, float v) => Set(id, v, AnimatorControllerParameterType.Float);
@@ -250,8 +249,6 @@ namespace UnityEngine
             Enter(s);
             if (!float.IsNegativeInfinity(normalizedTime) && Clip != null) stateTime = normalizedTime * Clip.length;
         }
-
-        public void Play(string stateName) => Play(StringToHash(stateName));
 
         // Transitions are immediate, so a cross-fade is a cut here.
         public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer = -1) => Play(stateHashName, layer, 0f);
