@@ -81,9 +81,10 @@ namespace SpearCombo
                 }
             }
 
-            // While blocking, the block pose is dropped on every press whatever KeepBlockPose
-            // says. The later clear further down depends on that setting.
-            if (isBlocking && Refs.Zanim != null)
+            // While blocking, the block pose is dropped on every spear press whatever
+            // KeepBlockPose says. The later clear further down depends on that setting.
+            string pressed = __instance.GetCurrentWeapon()?.m_shared?.m_attack?.m_attackAnimation;
+            if (isBlocking && Refs.Zanim != null && (pressed == "spearcombo" || pressed == "spearguard"))
             {
                 var zk = Refs.Zanim.GetValue(__instance) as ZSyncAnimation;
                 if (zk != null) ClearBlockPose(__instance, zk);

@@ -272,7 +272,7 @@ namespace SpearCombo
             m.PoseActive = false;
             if (!m.Flipped) return;
             tr.Rotate(180f, 25f, 0f);
-            tr.Translate(Vector3.forward * (m.Fang ? -0.72f : -0.5f) + PalmOffset, Space.World);
+            tr.Translate(Vector3.forward * (m.Fang ? -0.72f : -0.5f) + PalmOffset, Space.Self);
             if (m.GripW > 0f)
             {
                 // Smoothstep: w = 0.25 gives 0.156, w = 0.5 gives 0.5. The ease starts and ends

@@ -42,6 +42,7 @@ public class LoadAndEquipTests
     public void EquipRewritesTheSpearOnceAndFlipsItsModelButLeavesTheKnife()
     {
         Fresh();
+        Local.transform.rotation = Quaternion.Euler(0f, 90f, 0f);
         Equip(Local, "SpearFlint");
         Equip(Local, "SpearFlint");
         var a = ObjectDB.instance.GetItemPrefab("SpearFlint").GetComponent<ItemDrop>().m_itemData.m_shared.m_attack;
@@ -50,6 +51,10 @@ public class LoadAndEquipTests
         Assert.Single(log.Split('\n'), l => l.Contains("Combo applied to $item_spear_flint"));
         Assert.True(Spear(Local).GetComponent<FlipMark>().Flipped);
         Assert.True(Quaternion.Angle(Quaternion.Euler(180f, 25f, 0f), Spear(Local).transform.localRotation) < 0.1f);
+        // Facing sideways, the flipped spear is pulled back along its own line through the hand.
+        var spear = Spear(Local).transform;
+        Vector3 gap = spear.parent.position - spear.position;
+        Assert.True((gap - spear.forward * Vector3.Dot(gap, spear.forward)).magnitude < 0.03f);
 
         Equip(Local, "KnifeFlint");
         Assert.Equal("knife_stab", ObjectDB.instance.GetItemPrefab("KnifeFlint").GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackAnimation);
