@@ -3,20 +3,11 @@ using UnityEngine;
 namespace SpearCombo
 {
     /// <summary>
-    /// Offset path of the toss made while jumping back: height (H), side (S) and back (B) per clip
-    /// time (T). A lower arc than TossPath's, drifting back a little.
+    /// Offset path of the toss made while jumping back: height (H), side (S) and back (B), evenly
+    /// spaced over clip times 0.15 to 0.65 s. A lower arc than TossPath's, drifting back a little.
     /// </summary>
     internal static class TossPathJump
     {
-        /// <summary>
-        /// Evenly spaced at about 1/30 s over the jump throw's toss. Kept as the record of the clip
-        /// times; Sample treats the points as evenly spaced in u.
-        /// </summary>
-        private static readonly float[] T = {
-            0.15f, 0.1833f, 0.2167f, 0.25f, 0.2833f, 0.3167f, 0.35f, 0.3833f,
-            0.4167f, 0.45f, 0.4833f, 0.5167f, 0.55f, 0.5833f, 0.6167f, 0.65f
-        };
-
         private static readonly float[] H = {
             -0.002f, 0.1402f, 0.3415f, 0.553f, 0.779f, 0.9412f, 1.0021f, 0.985f,
             0.948f, 0.887f, 0.8205f, 0.7598f, 0.703f, 0.6605f, 0.6312f, 0.613f
