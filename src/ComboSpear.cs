@@ -90,8 +90,8 @@ namespace SpearCombo
         internal static bool IsComboSpear(ItemDrop.ItemData.SharedData s)
         {
             return s != null && s.m_skillType == Skills.SkillType.Spears && s.m_attack != null
-                && (s.m_attack.m_attackAnimation == "spear_poke"
-                 || s.m_attack.m_attackAnimation == "spearcombo");
+                && (s.m_attack.m_attackAnimation == Plugin.VanillaPoke
+                 || s.m_attack.m_attackAnimation == Plugin.ComboTrigger);
         }
 
         internal static ItemDrop.ItemData.SharedData SharedOf(GameObject go)
@@ -113,8 +113,8 @@ namespace SpearCombo
             var a = s.m_attack;
             // After the first run the animation is "spearcombo", so a repeat call returns here.
             // Without the chain-level field nothing is rewritten.
-            if (a.m_attackAnimation != "spear_poke" || Refs.ChainLevels == null) return;
-            a.m_attackAnimation = "spearcombo";
+            if (a.m_attackAnimation != Plugin.VanillaPoke || Refs.ChainLevels == null) return;
+            a.m_attackAnimation = Plugin.ComboTrigger;
             Refs.ChainLevels(a) = 3;
             var oldReset = a.m_resetChainIfHit;
             // The previous value is logged below before being replaced.
@@ -138,7 +138,7 @@ namespace SpearCombo
 
         internal static string MapTrigger(string name, out int level)
         {
-            return MapTrigger(name, "spearcombo", out level);
+            return MapTrigger(name, Plugin.ComboTrigger, out level);
         }
 
         internal static string MapTrigger(string name, string prefix, out int level)
@@ -155,7 +155,7 @@ namespace SpearCombo
 
         internal static string Resolve(string configured)
         {
-            return configured == "knife-lunge" ? LungeTrigger() : configured;
+            return configured == Plugin.KnifeLunge ? LungeTrigger() : configured;
         }
 
         static string LungeTrigger()
@@ -221,7 +221,7 @@ namespace SpearCombo
 
             // Pre-seeding "knife-lunge" keeps any weapon entry from duplicating the fixed first
             // option.
-            var seen = new HashSet<string> { "knife-lunge" };
+            var seen = new HashSet<string> { Plugin.KnifeLunge };
             var list = new List<AnimOption>();
             foreach (var go in ObjectDB.instance.m_items)
             {
@@ -237,7 +237,7 @@ namespace SpearCombo
 
             var sorted = new List<AnimOption>
             {
-                new AnimOption { Trigger = "knife-lunge",
+                new AnimOption { Trigger = Plugin.KnifeLunge,
                     Label = "knife-lunge   (knife combo finisher, auto-detected)" },
             };
             sorted.AddRange(list);
@@ -256,8 +256,8 @@ namespace SpearCombo
         {
             if (a == null || string.IsNullOrEmpty(a.m_attackAnimation)) return;
             // A spear already rewritten by Apply is listed once under the original "spear_poke".
-            bool combo = a.m_attackAnimation == "spearcombo";
-            string root = combo ? "spear_poke" : a.m_attackAnimation;
+            bool combo = a.m_attackAnimation == Plugin.ComboTrigger;
+            string root = combo ? Plugin.VanillaPoke : a.m_attackAnimation;
             // A missing chain-level field makes Levels return 1, so every attack is listed as a
             // single hit.
             int n = combo ? 1 : Refs.Levels(a);

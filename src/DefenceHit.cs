@@ -84,7 +84,7 @@ namespace SpearCombo
             // While blocking, the block pose is dropped on every spear press whatever
             // KeepBlockPose says. The later clear further down depends on that setting.
             string pressed = __instance.GetCurrentWeapon()?.m_shared?.m_attack?.m_attackAnimation;
-            if (isBlocking && Refs.Zanim != null && (pressed == "spearcombo" || pressed == "spearguard"))
+            if (isBlocking && Refs.Zanim != null && (pressed == Plugin.ComboTrigger || pressed == Plugin.GuardTrigger))
             {
                 var zk = Refs.Zanim.GetValue(__instance) as ZSyncAnimation;
                 if (zk != null) ClearBlockPose(__instance, zk);
@@ -109,7 +109,7 @@ namespace SpearCombo
                 return true;
             }
             string name = shared.m_attack.m_attackAnimation;
-            if (name != "spearcombo" && name != "spearguard")
+            if (name != Plugin.ComboTrigger && name != Plugin.GuardTrigger)
             {
                 if (isBlocking) Trace("skip: attack name '" + name + "' (block held) -> game starts a NORMAL hit");
                 return true;
@@ -121,7 +121,7 @@ namespace SpearCombo
             var running = Refs.CurrentAttack?.GetValue(__instance) as Attack;
             var st8 = __instance.GetComponent<ComboState>();
             bool heldNow8 = st8 != null && st8.GuardHolding;
-            bool hitRunning = running != null && running.m_attackAnimation == "spearguard"
+            bool hitRunning = running != null && running.m_attackAnimation == Plugin.GuardTrigger
                               && !running.IsDone() && !heldNow8 && Time.time - guardStartedAt < 1.5f;
 
             Trace($"block(field={blockField},button={blockButton}) running='{(running != null ? running.m_attackAnimation : "<none>")}' " +
@@ -139,7 +139,7 @@ namespace SpearCombo
             // The weapon's shared attack is changed in place for the length of this call. The
             // Finalizer always writes back "spearcombo" and LastHitDamage, even if the name was
             // already "spearguard".
-            shared.m_attack.m_attackAnimation = "spearguard";
+            shared.m_attack.m_attackAnimation = Plugin.GuardTrigger;
             if (Refs.LastChainDamage != null)
                 Refs.LastChainDamage(shared.m_attack) = 1f;
 
@@ -180,13 +180,13 @@ namespace SpearCombo
             var shared = __instance.GetCurrentWeapon()?.m_shared;
             if (shared == null || shared.m_attack == null) return;
 
-            shared.m_attack.m_attackAnimation = "spearcombo";
+            shared.m_attack.m_attackAnimation = Plugin.ComboTrigger;
             if (Refs.LastChainDamage != null)
                 Refs.LastChainDamage(shared.m_attack) = Plugin.LastHitDamage.Value;
             if (__result)
             {
                 var current = Refs.CurrentAttack?.GetValue(__instance) as Attack;
-                if (current != null && current.m_attackAnimation == "spearguard" && Refs.ChainLevel != null)
+                if (current != null && current.m_attackAnimation == Plugin.GuardTrigger && Refs.ChainLevel != null)
                 {
                     // One flagged hit keeps its plain values. The flag is cleared here, so only
                     // that single hit skips the guard damage and height.
@@ -255,7 +255,7 @@ namespace SpearCombo
             if (!(Refs.Blocking.GetValue(__instance) is bool b && b)) return;
 
             var current = Refs.CurrentAttack.GetValue(__instance) as Attack;
-            if (current == null || current.m_attackAnimation != "spearguard") return;
+            if (current == null || current.m_attackAnimation != Plugin.GuardTrigger) return;
 
             if (__instance.IsStaggering() || __instance.InDodge()) return;
 
@@ -360,7 +360,7 @@ namespace SpearCombo
         private static bool DefenceHitRunning(Humanoid h)
         {
             var cur = Refs.CurrentAttack?.GetValue(h) as Attack;
-            return cur != null && cur.m_attackAnimation == "spearguard" && !cur.IsDone();
+            return cur != null && cur.m_attackAnimation == Plugin.GuardTrigger && !cur.IsDone();
         }
 
         private static void ReturnToBlock(Humanoid h, ZSyncAnimation zanim, ComboState st)
@@ -433,7 +433,7 @@ namespace SpearCombo
             var st = player.GetComponent<ComboState>();
             bool guarding = (st != null && st.Guard && Time.time <= st.LastActive + Plugin.GuardReset.Value) ||
                             Time.time <= GuardCombo.ArmedGuardAt + 0.5f;
-            if (atk.m_attackAnimation != "spearguard" && !guarding) return true;
+            if (atk.m_attackAnimation != Plugin.GuardTrigger && !guarding) return true;
 
             // Logged at most once every 2 s.
             if (Time.time - lastLogAt > 2f)

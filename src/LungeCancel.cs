@@ -35,7 +35,7 @@ namespace SpearCombo
 
             var atk = Refs.CurrentAttack.GetValue(__instance) as Attack;
             if (atk == null) { Plugin.Log.LogDebug("[jg] exit: current attack null"); return; }
-            if (atk.m_attackAnimation != "spearcombo") { Plugin.Log.LogDebug("[jg] exit: anim=" + atk.m_attackAnimation + " want=spearcombo"); return; }
+            if (atk.m_attackAnimation != Plugin.ComboTrigger) { Plugin.Log.LogDebug("[jg] exit: anim=" + atk.m_attackAnimation + " want=spearcombo"); return; }
             var zanim = Refs.Zanim.GetValue(__instance) as ZSyncAnimation;
             if (zanim == null) { Plugin.Log.LogDebug("[jg] exit: no zanim"); return; }
             if (!ComboState.LungeHitLanded(zanim)) return;

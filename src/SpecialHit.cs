@@ -47,7 +47,7 @@ namespace SpearCombo
             }
 
             var atk = Refs.CurrentAttack.GetValue(__instance) as Attack;
-            if (atk == null || atk.m_attackAnimation != "spearcombo") return true;
+            if (atk == null || atk.m_attackAnimation != Plugin.ComboTrigger) return true;
 
             var st = __instance.GetComponent<ComboState>();
             if (st == null || st.Guard) return true;                 // the guard hits keep vanilla's own throw
@@ -97,7 +97,7 @@ namespace SpearCombo
         {
             if (VideoHit.SpecialClip(special) == null || Plugin.SpecialHost(special) == null ||
                 CustomClips.Clip(VideoHit.SpecialClip(special)) == null) return null;
-            if (shared.m_attack == null || shared.m_attack.m_attackAnimation != "spearcombo") return null;
+            if (shared.m_attack == null || shared.m_attack.m_attackAnimation != Plugin.ComboTrigger) return null;
 
             var key = (shared, special);
             if (attacks.TryGetValue(key, out var built)) return built;
@@ -105,7 +105,7 @@ namespace SpearCombo
             // Single-stage clone with no random variants. Damage is base times SpecialDamage, for
             // example 1.0 x 1.5 = 1.5. Stamina is scaled the same way.
             built = shared.m_attack.Clone();
-            built.m_attackAnimation = "spearspecial" + special;
+            built.m_attackAnimation = Plugin.SpecialTrigger + special;
             Refs.ChainLevels(built) = 1;
             built.m_attackRandomAnimations = 0;
             if (Refs.LastChainDamage != null)
@@ -129,7 +129,7 @@ namespace SpearCombo
             if (!secondaryAttack)
             {
                 var hit = Refs.CurrentAttack?.GetValue(__instance) as Attack;
-                if (hit != null && hit.m_attackAnimation == "spearcombo")
+                if (hit != null && hit.m_attackAnimation == Plugin.ComboTrigger)
                 {
                     float n = Plugin.NormalHitDamage.Value;
                     // A setting of about 1 leaves the game's own multiplier untouched.

@@ -22,9 +22,9 @@ namespace SpearCombo
             // cleanup and the clip reset below, swapping the game's clips back in mid-combo.
             if (name == null) return;
             // The ignored duplicate passes through untouched and must NOT begin another combo.
-            if (name.StartsWith("spear_dup_ignored", StringComparison.Ordinal)) return;
+            if (name.StartsWith(Plugin.IgnoredTrigger, StringComparison.Ordinal)) return;
 
-            if (name.StartsWith("spearguard", StringComparison.Ordinal))
+            if (name.StartsWith(Plugin.GuardTrigger, StringComparison.Ordinal))
             {
                 var gState = __instance.GetComponent<ComboState>();
                 // Ongoing means a guard level is set and Track refreshed LastActive within the
@@ -40,14 +40,14 @@ namespace SpearCombo
                     {
                         Plugin.Log.LogDebug($"Duplicate guard trigger '{name}' swallowed (would have restarted the hit).");
                         GuardCombo.SwallowedSinceStart = true;
-                        name = "spear_dup_ignored";
+                        name = Plugin.IgnoredTrigger;
                         return;
                     }
                 }
                 // Duplicate detection compares raw names, so the name is kept before it is mapped
                 // to its host trigger.
                 string raw = name;
-                name = Combo.MapTrigger(name, "spearguard", out int gLevel);
+                name = Combo.MapTrigger(name, Plugin.GuardTrigger, out int gLevel);
                 // Must run before the lookup below, which uses gst without a null check.
                 ComboState.Begin(__instance, gLevel, true);
                 var gst = __instance.GetComponent<ComboState>();
@@ -65,17 +65,17 @@ namespace SpearCombo
                 return;
             }
 
-            if (name.StartsWith("spearspecial", StringComparison.Ordinal))
+            if (name.StartsWith(Plugin.SpecialTrigger, StringComparison.Ordinal))
             {
                 // Special attack: our clip plays on the configured host trigger,
                 // or the trigger is dropped when either is missing.
-                int.TryParse(name.Substring("spearspecial".Length), out int sLevel);
+                int.TryParse(name.Substring(Plugin.SpecialTrigger.Length), out int sLevel);
                 // A suffix that does not parse leaves sLevel at 0. A missing clip or host drops
                 // the trigger, so the host state never plays with the game's own clip.
                 if (VideoHit.SpecialClip(sLevel) == null || Plugin.SpecialHost(sLevel) == null
                     || CustomClips.Clip(VideoHit.SpecialClip(sLevel)) == null)
                 {
-                    name = "spear_dup_ignored";
+                    name = Plugin.IgnoredTrigger;
                     return;
                 }
                 ComboState.BeginSpecial(__instance, sLevel);
@@ -88,7 +88,7 @@ namespace SpearCombo
                 return;
             }
 
-            if (name.StartsWith("spearcombo", StringComparison.Ordinal))
+            if (name.StartsWith(Plugin.ComboTrigger, StringComparison.Ordinal))
             {
                 var cState = __instance.GetComponent<ComboState>();
                 bool cOngoing = cState != null && cState.Level >= 0
@@ -98,7 +98,7 @@ namespace SpearCombo
                     if (cOngoing || Time.time - cState.LastComboAt < 0.12f)
                     {
                         Plugin.Log.LogDebug($"Duplicate combo trigger '{name}' swallowed (would have restarted the hit).");
-                        name = "spear_dup_ignored";
+                        name = Plugin.IgnoredTrigger;
                         return;
                     }
                 }
@@ -126,10 +126,10 @@ namespace SpearCombo
             }
 
             // A throw holds back the kick until shortly after the spear is released.
-            if (name == "spear_throw") NoKickAfterThrow.Arm(__instance);
+            if (name == Plugin.ThrowTrigger) NoKickAfterThrow.Arm(__instance);
 
             // The kick block above is armed for every spear_throw, jump-back or not.
-            if (name == "spear_throw" && Plugin.JumpBackThrow.Value
+            if (name == Plugin.ThrowTrigger && Plugin.JumpBackThrow.Value
                 && Combo.IsComboSpear(RightWeapon(__instance)) && ComboState.InThrowWindow(__instance)
                 && Refs.AnimatorOf != null)
             {
@@ -161,14 +161,14 @@ namespace SpearCombo
             {
                 // Combo spear plain throw keeps our plain throw clip; anything else
                 // gets the game's own clips back.
-                if (name == "spear_throw" && Combo.IsComboSpear(RightWeapon(__instance)))
+                if (name == Plugin.ThrowTrigger && Combo.IsComboSpear(RightWeapon(__instance)))
                     CustomClips.EnsurePlainThrow(Refs.AnimatorOf(__instance),
                         LeftHandEmpty(__instance), LeftHandTorch(__instance));
                 else
                     CustomClips.Apply(Refs.AnimatorOf(__instance), false, false, false, false, false);
             }
 
-            if (name == "spear_throw")
+            if (name == Plugin.ThrowTrigger)
             {
                 ComboState.End(__instance);
 
@@ -409,7 +409,7 @@ namespace SpearCombo
                 if (humanoidForAtk != null)
                 {
                     var captured = Refs.CurrentAttack.GetValue(humanoidForAtk) as Attack;
-                    if (captured != null && captured.m_attackAnimation == "spear_throw")
+                    if (captured != null && captured.m_attackAnimation == Plugin.ThrowTrigger)
                         st.PendingThrow = captured;
                 }
             }
