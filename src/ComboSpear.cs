@@ -440,9 +440,9 @@ namespace SpearCombo
                 pt = SpearFlip.PlainThrowTime(owner);
                 // A tap can clear the queued start before the throw clip is reported, so the first
                 // 0.3 s after PlainThrowAt counts as time 0.
-                if (pt < 0f && state.PlainThrowAt > 0f && state.PlainPhase == 0 && Time.time - state.PlainThrowAt < 0.3f)
+                if (pt < 0f && state.PlainThrowAt > 0f && state.PlainPhase == 0 && Time.time - state.PlainThrowAt < SpearFlip.PlainArmSeconds)
                     pt = 0f; // a tap: the throw clip begins on the first update after the queued start was seen
-                if (pt >= 0f && pt <= 2.07f)
+                if (pt >= 0f && pt <= SpearFlip.PlainReleaseAt)
                 {
                     // keep the flip alive while the plain throw plays
                     state.LastActive = Time.time + StraightBlend;

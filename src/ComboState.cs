@@ -86,8 +86,8 @@ internal class ComboState : MonoBehaviour
         {
             // With the 0.667 s fallback, a hit begun at 10.00 lands at 10.667, and its lunge
             // window closes at 12.267.
-            state.HitAt = Time.time + (VideoClipOf(level) != null ? VideoHit.HitTime(level) : 0.667f);
-            state.LungeUntil = state.HitAt + 1.6f;
+            state.HitAt = Time.time + (VideoClipOf(level) != null ? VideoHit.HitTime(level) : LungeHitSeconds);
+            state.LungeUntil = state.HitAt + ThrowWindowSeconds;
         }
     }
 

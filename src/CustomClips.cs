@@ -153,7 +153,7 @@ internal static class CustomClips
             }
 
         if (on)
-            for (int s = 1; s <= 2; s++)
+            for (int s = 1; s <= Specials; s++)
             {
                 // Specials 1 and 2 only; a null host skips that special.
                 string host = VideoHit.SpecialClip(s);

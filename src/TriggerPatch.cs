@@ -535,7 +535,7 @@ namespace SpearCombo
                 if (st.PlainThrowAt <= 0f) return false;
                 // Grace while the game swaps into the clip; anything still not
                 // entered after 300 ms was never our clip.
-                if (st.PlainPhase == 0 && Time.time - st.PlainThrowAt < 0.3f) return true;
+                if (st.PlainPhase == 0 && Time.time - st.PlainThrowAt < SpearFlip.PlainArmSeconds) return true;
                 if (st.PlainPhase > 0)
                     Plugin.Log.LogDebug($"[H1] {zanim.name}: over {Time.time - st.PlainThrowAt:0.00} s after the press");
                 // Any value at or below 0 marks the pace as off.
@@ -545,7 +545,7 @@ namespace SpearCombo
             }
 
             // The phase follows the clip time; a lower phase re-anchors the press.
-            int phase = secs >= 2.07f ? 4 : secs >= 1.18f ? 3 : secs >= 0.50f ? 2 : 1;
+            int phase = secs >= SpearFlip.PlainReleaseAt ? 4 : secs >= SpearFlip.PlainTurnEnd ? 3 : secs >= SpearFlip.PlainTurnStart ? 2 : 1;
             if (st.PlainThrowAt <= 0f || phase < st.PlainPhase)
             {
                 if (st.PlainThrowAt <= 0f)
