@@ -378,7 +378,7 @@ namespace SpearCombo
     /// Per-object flip and grip state, blended each LateUpdate after the animator has posed the
     /// hand.
     /// </summary>
-    internal class FlipMark : UnityEngine.MonoBehaviour
+    internal class FlipMark : MonoBehaviour
     {
         public int Level = -1;            // combo level, -1 none
         public bool Flipped;
@@ -424,9 +424,7 @@ namespace SpearCombo
                 ReflipAt = Time.time + 0.5f;
             }
             // straight-line weight follows whether a guard clip is shown
-            int guardShowIdx;
-            float guardShownT;
-            guardShowIdx = SpearFlip.GuardClipShown(owner, out guardShownT);
+            int guardShowIdx = SpearFlip.GuardClipShown(owner, out float guardShownT);
             // At a rate of 1 / StraightBlend, the guard line fades fully in or out in 0.1 s.
             StraightW = Mathf.MoveTowards(StraightW, guardShowIdx >= 0 ? 1f : 0f, Time.deltaTime / StraightBlend);
             RegripW = VideoHit.S3Regrip(jumpT);
@@ -460,15 +458,12 @@ namespace SpearCombo
                 RegripToss = RegripW > 0f;
                 RegripJump = false;
             }
-            if (owner == null) owner = GetComponentInParent<Humanoid>();
             // the flip stays on during the combo and shortly after, but not while guarding
             bool active = state != null && !state.Exiting && (state.Level >= 0
                 || (!state.Guard && Time.time < state.LastActive + 0.15f));
-            float jt = active ? 1f : 0f;                        // fades to 0 once the flip ends
+            float gripTarget = active ? 1f : 0f;                // fades to 0 once the flip ends
             if (active && state.Guard && state.Level >= 0)      // combo about to exit while guarding: also hurry
-                jt = Mathf.Min(jt, SpearFlip.GuardClipRemaining(owner, state.Clip) / GuardGripReturn);
-            string farClip;
-            bool chaseGuard, fangGuard;
+                gripTarget = Mathf.Min(gripTarget, SpearFlip.GuardClipRemaining(owner, state.Clip) / GuardGripReturn);
             // A plain throw, running or queued, takes precedence over the special attack's curve.
             if (state != null && state.Special > 0 && pt < 0f && state.PlainThrowAt <= 0f)
             {
@@ -487,7 +482,7 @@ namespace SpearCombo
                 {
                     // Returning here keeps the combo, guard and default blends below from
                     // overriding the special's grip.
-                    SpearFlip.ApplyPose(base.gameObject, this, -1);
+                    SpearFlip.ApplyPose(gameObject, this, -1);
                     return;
                 }
             }
@@ -511,14 +506,14 @@ namespace SpearCombo
                     }
                     if (vg >= 0f)
                         GripW = Mathf.MoveTowards(GripW, vg, Time.deltaTime / VideoGripCatchUp);
-                    SpearFlip.ApplyPose(base.gameObject, this, state.Level);
+                    SpearFlip.ApplyPose(gameObject, this, state.Level);
                     return;
                 }
             }
-            farClip = state != null && state.Guard ? Plugin.GuardVideoClipOf(state.Level) : null;
-            chaseGuard = state != null && state.Guard && farClip != null;
-            fangGuard = state != null && !state.Guard && state.Level >= 0;
-            if ((guardShowIdx >= 0 || chaseGuard) && state != null && !fangGuard && !state.Exiting
+            string guardClip = state != null && state.Guard ? Plugin.GuardVideoClipOf(state.Level) : null;
+            bool chaseGuard = state != null && state.Guard && guardClip != null;
+            bool comboHit = state != null && !state.Guard && state.Level >= 0;
+            if ((guardShowIdx >= 0 || chaseGuard) && state != null && !comboHit && !state.Exiting
                 && pt < 0f && state.PlainThrowAt <= 0f)
             {
                 bool capturing = guardShowIdx < 0 && state.Clip == null
@@ -528,21 +523,21 @@ namespace SpearCombo
                     if (guardShowIdx >= 0)
                         GripW = Mathf.MoveTowards(GripW, VideoHit.GuardGrip(guardShowIdx, guardShownT),
                             Time.deltaTime / VideoGripCatchUp);
-                    SpearFlip.ApplyPose(base.gameObject, this, state.Level);
+                    SpearFlip.ApplyPose(gameObject, this, state.Level);
                     return;
                 }
             }
             // Returns before ApplyPose so clips are left alone when every weight is already zero.
-            if (GripW == jt && GripW == 0f && RegripW <= 0f && StraightW <= 0f)
+            if (GripW == gripTarget && GripW == 0f && RegripW <= 0f && StraightW <= 0f)
                 return; // nothing to blend, no regrip thumb, and the line guard is already clear: leave clips untouched
             // while guarding, a lower target is taken at once
-            if (state != null && state.Guard && jt < GripW) GripW = jt;
+            if (state != null && state.Guard && gripTarget < GripW) GripW = gripTarget;
             // The 0.01 s floor keeps a zero setting from dividing by zero. Rising uses
             // ComboGripBlend and falling uses ComboGripOut; a 0.2 s setting covers 0 to 1 in 0.2
             // s.
-            float t = Time.deltaTime / Mathf.Max(0.01f, jt > GripW ? Plugin.ComboGripBlend.Value : Plugin.ComboGripOut.Value);
-            GripW = Mathf.MoveTowards(GripW, jt, t);
-            SpearFlip.ApplyPose(base.gameObject, this, state != null ? state.Level : -1);
+            float t = Time.deltaTime / Mathf.Max(0.01f, gripTarget > GripW ? Plugin.ComboGripBlend.Value : Plugin.ComboGripOut.Value);
+            GripW = Mathf.MoveTowards(GripW, gripTarget, t);
+            SpearFlip.ApplyPose(gameObject, this, state != null ? state.Level : -1);
         }
     }
 }

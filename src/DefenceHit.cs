@@ -119,13 +119,13 @@ namespace SpearCombo
             // the refusal, and so does 1.5 s passing since the last start, so an attack that never
             // reports done cannot lock the input.
             var running = Refs.CurrentAttack?.GetValue(__instance) as Attack;
-            var st8 = __instance.GetComponent<ComboState>();
-            bool heldNow8 = st8 != null && st8.GuardHolding;
+            var guardState = __instance.GetComponent<ComboState>();
+            bool holdingNow = guardState != null && guardState.GuardHolding;
             bool hitRunning = running != null && running.m_attackAnimation == Plugin.GuardTrigger
-                              && !running.IsDone() && !heldNow8 && Time.time - guardStartedAt < 1.5f;
+                              && !running.IsDone() && !holdingNow && Time.time - guardStartedAt < 1.5f;
 
             Trace($"block(field={blockField},button={blockButton}) running='{(running != null ? running.m_attackAnimation : "<none>")}' " +
-                  $"done={(running != null ? running.IsDone().ToString() : "-")} held={heldNow8} sinceStart={Time.time - guardStartedAt:0.00} " +
+                  $"done={(running != null ? running.IsDone().ToString() : "-")} held={holdingNow} sinceStart={Time.time - guardStartedAt:0.00} " +
                   "-> " + (hitRunning ? "REFUSE (hit still playing)" : "allow"));
             if (hitRunning)
             {
@@ -197,15 +197,15 @@ namespace SpearCombo
                     }
                     // Clamped to 0..2 to index the three GuardDamage entries, so level 4 uses the
                     // third. Damage is base times scale, for example 1.2 x 0.5 = 0.6.
-                    int level4 = Mathf.Clamp(Refs.ChainLevel(current), 0, 2);
-                    current.m_damageMultiplier = Plugin.GuardDamage[level4].Value * Plugin.BlockHitDamage.Value;
-                    float defH = Plugin.GuardVideoClipOf(level4) != null
-                                 ? VideoHit.GuardHitHeight(level4) : 0f;
+                    int level = Mathf.Clamp(Refs.ChainLevel(current), 0, 2);
+                    current.m_damageMultiplier = Plugin.GuardDamage[level].Value * Plugin.BlockHitDamage.Value;
+                    float defH = Plugin.GuardVideoClipOf(level) != null
+                                 ? VideoHit.GuardHitHeight(level) : 0f;
                     if (defH > 0f)
                         current.m_attackHeight = defH;
                     Plugin.Log.LogDebug(
-                        $"Defence hit {level4 + 1} of 3: damage x{current.m_damageMultiplier:0.##} " +
-                        $"(base {Plugin.GuardDamage[level4].Value:0.##} x block-hit scale {Plugin.BlockHitDamage.Value:0.##}) " +
+                        $"Defence hit {level + 1} of 3: damage x{current.m_damageMultiplier:0.##} " +
+                        $"(base {Plugin.GuardDamage[level].Value:0.##} x block-hit scale {Plugin.BlockHitDamage.Value:0.##}) " +
                         $"({(pendingContinuing ? "continuing the combo" : "fresh chain")}, {pendingGap:0.00}s since the last defence hit).");
                 }
             }

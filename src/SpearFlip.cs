@@ -314,43 +314,40 @@ namespace SpearCombo
                     }
                     float s = m.RegripW;
                     // The hold pose, computed from the live hand every frame.
-                    UnderGrip(tr, out Quaternion up, out Vector3 fob);
-                    Vector3 gf2 = GroundForward(body);
-                    Vector3 tw2 = up * Vector3.forward;
-                    // fo is the point on the held spear's line nearest the attach point.
-                    Vector3 fo = fob + tw2 * Vector3.Dot(tr.parent.position - fob, tw2);
-                    // Swings fob about fo so the held grip's tip axis lies along the level
-                    // forward. upFlat below applies the same swing to the rotation.
-                    Vector3 tgt = fo + Quaternion.FromToRotation(up * Vector3.back, gf2) * (fob - fo);
-                    Vector3 rt = m.RegripJump ? tgt : body.TransformPoint(m.TossPos);
-                    Vector3 mid = Vector3.Lerp(rt, fob, 0.5f);
+                    UnderGrip(tr, out Quaternion heldRot, out Vector3 heldPos);
+                    Vector3 groundForward = GroundForward(body);
+                    Vector3 heldForward = heldRot * Vector3.forward;
+                    // heldNearest is the point on the held spear's line nearest the attach point.
+                    Vector3 heldNearest = heldPos + heldForward * Vector3.Dot(tr.parent.position - heldPos, heldForward);
+                    // Swings heldPos about heldNearest so the held grip's tip axis lies along the
+                    // level forward. heldFlat below applies the same swing to the rotation.
+                    Vector3 tgt = heldNearest + Quaternion.FromToRotation(heldRot * Vector3.back, groundForward) * (heldPos - heldNearest);
+                    Vector3 tossFrom = m.RegripJump ? tgt : body.TransformPoint(m.TossPos);
+                    Vector3 mid = Vector3.Lerp(tossFrom, heldPos, 0.5f);
                     float lift = Mathf.Max(TossLift, body.position.y + TossPeak - mid.y) * Mathf.Sin(Mathf.PI * s);
-                    Quaternion upFlat = Quaternion.FromToRotation(up * Vector3.back, gf2) * up;
+                    Quaternion heldFlat = Quaternion.FromToRotation(heldRot * Vector3.back, groundForward) * heldRot;
                     Quaternion startFlat = body.rotation * m.TossRot;
-                    Vector3 gf = GroundForward(body);
-                    Quaternion flat = Quaternion.FromToRotation(startFlat * Vector3.back, gf) * startFlat;
+                    Quaternion flat = Quaternion.FromToRotation(startFlat * Vector3.back, groundForward) * startFlat;
                     // catchW stays 0 until s = 0.9, then rises to 1 at s = 1. At s = 0.95 it is
                     // 0.5 before easing.
                     float flatW = 1f, catchW = Mathf.Clamp01((s - 0.9f) / 0.1f);
                     flatW = flatW * flatW * (3f - 2f * flatW); catchW = catchW * catchW * (3f - 2f * catchW);
-                    tr.rotation = Quaternion.Slerp(Quaternion.Slerp(startFlat, flat, flatW), upFlat, catchW);
-                    Vector3 r1 = m.RegripJump ? TossPathJump.Sample(s) : TossPath.Sample(s);
-                    Vector3 gf3 = GroundForward(body);
-                    Vector3 right = Vector3.Cross(Vector3.up, gf3);
+                    tr.rotation = Quaternion.Slerp(Quaternion.Slerp(startFlat, flat, flatW), heldFlat, catchW);
+                    Vector3 path = m.RegripJump ? TossPathJump.Sample(s) : TossPath.Sample(s);
+                    Vector3 right = Vector3.Cross(Vector3.up, groundForward);
                     // Path x is measured toward the body's left (negated right), z along the level
-                    // forward, and y straight up, all from rt.
-                    tr.position = rt + right * -r1.x + gf3 * r1.z + Vector3.up * r1.y;
-                    float catchP = catchW;
+                    // forward, and y straight up, all from tossFrom.
+                    tr.position = tossFrom + right * -path.x + groundForward * path.z + Vector3.up * path.y;
                     Vector3 land = m.RegripJump ? TossPathJump.Sample(1f) : TossPath.Sample(1f);
-                    Vector3 landP = rt + right * -land.x + gf3 * land.z + Vector3.up * land.y;
+                    Vector3 landP = tossFrom + right * -land.x + groundForward * land.z + Vector3.up * land.y;
                     // Shifts the whole path so its end meets tgt and not the table's end point. It
                     // runs from s = 0.4 to s = 1.0, and s = 0.7 gives 0.5.
-                    float hand = Mathf.Clamp01((s - TossLandFrom) / PalmCentreAlong);
+                    float hand = Mathf.Clamp01((s - TossLandFrom) / (1f - TossLandFrom));
                     hand = hand * hand * (3f - 2f * hand);
                     tr.position += (tgt - landP) * hand;
                     // For the last tenth of the toss the spear is pulled fully onto the hold
                     // point.
-                    if (catchP > 0f) tr.position = Vector3.Lerp(tr.position, tgt, catchP);
+                    if (catchW > 0f) tr.position = Vector3.Lerp(tr.position, tgt, catchW);
                     // Keeps the spear's ground-plane line at least BodyClear metres from the body while it passes at body height.
                     if (m.RegripToss && tr.position.y > body.position.y + 0.55f && tr.position.y < body.position.y + 1.85f)
                     {
@@ -374,7 +371,7 @@ namespace SpearCombo
                             Vector3 push = c > 1e-4f ? new Vector3(c2.x, 0f, c2.y).normalized * (BodyClear - c) : body.right * (BodyClear - c);
                             // Fading the push out with the catch lets the spear land exactly on
                             // tgt at s = 1.
-                            tr.position += push * (1f - catchP);
+                            tr.position += push * (1f - catchW);
                         }
                     }
                     // Logged at most ten times a second, and the settled hold only once.
@@ -383,7 +380,7 @@ namespace SpearCombo
                         m.LastTossLog = Time.time;
                         if (s >= 0.98f) m.TossHoldLogged = true;
                         Vector3 tipB = body.InverseTransformDirection(tr.rotation * Vector3.back);
-                        Vector3 undB = body.InverseTransformDirection(upFlat * Vector3.back);
+                        Vector3 undB = body.InverseTransformDirection(heldFlat * Vector3.back);
                         Plugin.Log.LogDebug(
                             $"[toss] {(m.RegripJump ? "JUMP-table" : "plain-table")} w={s:0.00} lift={lift:0.000} height={tr.position.y - body.position.y:0.00}m " +
                             $"tip(body: x right, y up, z fwd)={tipB.x:0.00},{tipB.y:0.00},{tipB.z:0.00} " +
@@ -405,10 +402,9 @@ namespace SpearCombo
                     float s = m.StraightW;
                     s = s * s * (3f - 2f * s);
                     Quaternion turn = Quaternion.AngleAxis(hold * s, Vector3.up);
-                    Vector3 pivot;
                     // Turning about the palm keeps the grip in the hand. The attach point is used
                     // when there is no humanoid rig.
-                    pivot = PalmSocket(tr.parent, out Vector3 socket) ? socket : tr.parent.position;
+                    Vector3 pivot = PalmSocket(tr.parent, out Vector3 socket) ? socket : tr.parent.position;
                     tr.position = pivot + turn * (tr.position - pivot);
                     tr.rotation = turn * tr.rotation;
                     m.PoseActive = true;

@@ -174,34 +174,34 @@ namespace SpearCombo
 
                 var throwItem = SpearFlip.RightItemOf(__instance);
                 var mark = throwItem != null ? throwItem.GetComponent<FlipMark>() : null;
-                bool plainGlue = Combo.IsComboSpear(RightWeapon(__instance))
+                bool plainClip = Combo.IsComboSpear(RightWeapon(__instance))
                     && CustomClips.Clip(Plugin.PlainThrowClip.Value) != null;
                 Plugin.Log.LogDebug($"[throw] trigger={name} item={(throwItem != null ? throwItem.name : "null")} " +
-                    $"flipped={(mark != null && mark.Flipped)} plainClip={plainGlue}");
-                if (mark != null && mark.Flipped && plainGlue)
+                    $"flipped={(mark != null && mark.Flipped)} plainClip={plainClip}");
+                if (mark != null && mark.Flipped && plainClip)
                 {
-                    var jgs = __instance.GetComponent<ComboState>()
+                    var throwState = __instance.GetComponent<ComboState>()
                         ?? __instance.gameObject.AddComponent<ComboState>();
                     // ThrowAt is set by the jump-back throw. Example: ThrowAt=20.0, press at 21.0,
                     // so the jump table is kept and the spear re-flips at 21.6.
-                    if (Time.time - jgs.ThrowAt < 1.35f)
+                    if (Time.time - throwState.ThrowAt < 1.35f)
                     {
                         // A spear_throw inside the jump toss window keeps the jump table.
-                        Plugin.Log.LogDebug($"[toss] spear_throw during jump toss (t+{Time.time - jgs.ThrowAt:0.00}s) - keeping the JUMP table");
+                        Plugin.Log.LogDebug($"[toss] spear_throw during jump toss (t+{Time.time - throwState.ThrowAt:0.00}s) - keeping the JUMP table");
                         mark.ReflipAt = Time.time + 0.6f;
                     }
                     else
                     {
                         // Phase 0 means pressed but the clip has not been seen yet. PlainThrowPace
                         // takes over from here.
-                        jgs.PlainThrowAt = Time.time;   // the live throw pace ladder
-                        jgs.PlainPhase = 0;
+                        throwState.PlainThrowAt = Time.time;   // the live throw pace ladder
+                        throwState.PlainPhase = 0;
                         mark.ReflipAt = Time.time + 1.0f;
                     }
                     // PreloadClips waits 0.3 s past LastActive, so clips stay untouched for 0.8 s
                     // after this press.
-                    jgs.LastActive = Time.time + 0.5f;
-                    jgs.Exiting = false;
+                    throwState.LastActive = Time.time + 0.5f;
+                    throwState.Exiting = false;
                     return;   // spear_throw trigger stays as the game sent it
                 }
                 // The spear re-flips 1.5 s later, once no combo holds it.
