@@ -81,7 +81,7 @@ internal static class CustomClips
         }
         AnimationClip clip = bundle ? bundle.LoadAsset<AnimationClip>(name) : null;
         if (clip == null) Log.LogWarning($"Custom clip '{name}' not found in the bundle.");
-        else if (name != BlockHoldClip && !Array.Exists(clip.events, (AnimationEvent e) => e.functionName == "OnAttackTrigger"))
+        else if (name != BlockHoldClip && !Array.Exists(clip.events, e => e.functionName == "OnAttackTrigger"))
         {
             Log.LogWarning($"Custom clip '{name}' has no OnAttackTrigger event - it would never hit. Ignoring it.");
             clip = null;
@@ -174,12 +174,11 @@ internal static class CustomClips
 
         // Two pairs give "hostA>clipA|hostB>clipB". Order counts, so the same pairs in another
         // order force a rewrite.
-        string signature = string.Join("|", pairs.ConvertAll((KeyValuePair<string, AnimationClip> p) => p.Key + ">" + p.Value.name).ToArray());
+        string signature = string.Join("|", pairs.ConvertAll(p => p.Key + ">" + p.Value.name));
 
         // Reuse the override this slot made; build one only on first use. When the animator's controller
         // is no longer ours, the slot is dropped and a new one is built.
-        Slot slot;
-        slots.TryGetValue(animator, out slot);
+        slots.TryGetValue(animator, out Slot slot);
         // Something else swapped the controller, so this slot's override is no longer on the
         // animator.
         if (slot != null && animator.runtimeAnimatorController != slot.Controller)
@@ -216,7 +215,7 @@ internal static class CustomClips
                     if (original != null && original.name == wish.Key) wanted = wish.Value;
                 if (original != null && original.name == VanillaBlockHold) hasBlockHold = true;
                 // Only the first entry per game clip name is recorded for later read-back.
-                if (wanted != null && written.FindIndex((KeyValuePair<string, AnimationClip> w) => w.Key == original.name) < 0)
+                if (wanted != null && written.FindIndex(w => w.Key == original.name) < 0)
                     written.Add(new KeyValuePair<string, AnimationClip>(original.name, wanted));
                 AnimationClip prev = overrides[i].Value;
                 // IsOurs tells Entry whether the previous override came from this mod's clip
@@ -248,7 +247,7 @@ internal static class CustomClips
     {
         // An unreadable slot always counts as in place, so lost clips are never rewritten there.
         return slot.Unreadable
-            || ClipSetCheck.InPlace(slot.Written, (string host) => slot.Controller[host]);
+            || ClipSetCheck.InPlace(slot.Written, host => slot.Controller[host]);
     }
 
     private static bool IsOurs(AnimationClip clip)
@@ -259,8 +258,7 @@ internal static class CustomClips
     /// <summary>False only while the animator still runs this slot's override and a clip written there went missing.</summary>
     internal static bool InPlace(Animator animator)
     {
-        Slot slot;
-        if (animator == null || !slots.TryGetValue(animator, out slot))
+        if (animator == null || !slots.TryGetValue(animator, out Slot slot))
             return true;
         // A replaced controller counts as in place here; Apply drops that slot on its next call.
         return animator.runtimeAnimatorController != slot.Controller || InPlace(slot);
@@ -268,8 +266,7 @@ internal static class CustomClips
 
     private static void NoteLoss(Animator animator)
     {
-        string message = "Another mod cleared clips of the spear's set on " + animator.name + "; putting them back.";
-        Log.LogDebug(message);
+        Log.LogDebug("Another mod cleared clips of the spear's set on " + animator.name + "; putting them back.");
         lossNoted = true;
     }
 
@@ -282,8 +279,7 @@ internal static class CustomClips
     internal static void EnsurePlainThrow(Animator animator, bool freeHand, bool torch)
     {
         if (animator == null) return;
-        Slot slot;
-        slots.TryGetValue(animator, out slot);
+        slots.TryGetValue(animator, out Slot slot);
         // Substring match: the _Free and _Torch names start with the plain clip name, so they
         // satisfy it too.
         if (slot != null && animator.runtimeAnimatorController == slot.Controller

@@ -57,12 +57,12 @@ namespace SpearCombo
                 Plugin.Log.LogDebug("Special during the lunge: lunge cut, jump-back throw started.");
 
                 // Resets the throw bookkeeping for this toss and flips the spear for 1.6 s.
-                var post = __instance.GetComponent<ComboState>() ?? __instance.gameObject.AddComponent<ComboState>();
-                post.ThrowAt = Time.time;
-                post.JumpThrowSeen = false;
-                post.JumpThrowMissed = false;
-                post.PlainThrowAt = -10f;
-                post.ThrowFired = false;
+                var state = __instance.GetComponent<ComboState>() ?? __instance.gameObject.AddComponent<ComboState>();
+                state.ThrowAt = Time.time;
+                state.JumpThrowSeen = false;
+                state.JumpThrowMissed = false;
+                state.PlainThrowAt = -10f;
+                state.ThrowFired = false;
                 var spearR = SpearFlip.RightItemOf(__instance);
                 var mark = spearR != null ? spearR.GetComponent<FlipMark>() : null;
                 if (mark != null) { mark.Flipped = true; mark.ReflipAt = Time.time + 1.6f; }

@@ -270,8 +270,7 @@ namespace SpearCombo
             Humanoid h = c.GetComponent<Humanoid>();
             VisEquipment ve = h != null ? h.GetVisEquipment() : null;
             if (ve == null || Refs.LeftItemHash == null) return false;
-            int hash = Refs.LeftItemHash(ve);
-            var shared = Combo.SharedFromHash(hash);
+            var shared = Combo.SharedFromHash(Refs.LeftItemHash(ve));
             return shared != null && shared.m_itemType == ItemDrop.ItemData.ItemType.Torch;
         }
     }
