@@ -467,21 +467,21 @@ namespace SpearCombo
             var grip = spear.parent;
             var hand = grip != null ? grip.parent : null;
             if (hand == null) return;
-            var g0 = hand.Find("RightHandIndex1");
-            var g2 = hand.Find("RightHandMiddle1");
-            var g3 = hand.Find("RightHandRing1");
-            var g4 = hand.Find("RightHandPinky1");
-            if (g0 == null || g2 == null || g3 == null || g4 == null) return;
+            var index = hand.Find("RightHandIndex1");
+            var middle = hand.Find("RightHandMiddle1");
+            var ring = hand.Find("RightHandRing1");
+            var little = hand.Find("RightHandPinky1");
+            if (index == null || middle == null || ring == null || little == null) return;
             // The knuckle-plane normal, from index-to-little crossed with wrist-to-middle.
-            Vector3 ksum = Vector3.Cross(g0.position - g4.position, g2.position - hand.position);
+            Vector3 knuckleNormal = Vector3.Cross(index.position - little.position, middle.position - hand.position);
             // Collinear bones give no normal, and the spear's own pose is kept.
-            if (ksum.sqrMagnitude < 1e-10f) return;
+            if (knuckleNormal.sqrMagnitude < 1e-10f) return;
             // The knuckles' average, averaged again with the wrist.
-            Vector3 centroid = ((g0.position + g2.position + g3.position + g4.position) / 4f + hand.position) * 0.5f;
+            Vector3 centroid = ((index.position + middle.position + ring.position + little.position) / 4f + hand.position) * 0.5f;
             Vector3 fwd = spear.rotation * Vector3.forward;
             // The pivot is the point on the spear's axis nearest that centre.
             Vector3 pivot = spear.position + fwd * Vector3.Dot(centroid - spear.position, fwd);
-            var q = Quaternion.AngleAxis(180f, ksum.normalized);
+            var q = Quaternion.AngleAxis(180f, knuckleNormal.normalized);
             rot = q * spear.rotation;
             pos = pivot + q * (spear.position - pivot);
         }

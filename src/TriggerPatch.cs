@@ -69,22 +69,22 @@ namespace SpearCombo
             {
                 // Special attack: our clip plays on the configured host trigger,
                 // or the trigger is dropped when either is missing.
-                int.TryParse(name.Substring(Plugin.SpecialTrigger.Length), out int sLevel);
-                // A suffix that does not parse leaves sLevel at 0. A missing clip or host drops
+                int.TryParse(name.Substring(Plugin.SpecialTrigger.Length), out int special);
+                // A suffix that does not parse leaves special at 0. A missing clip or host drops
                 // the trigger, so the host state never plays with the game's own clip.
-                if (VideoHit.SpecialClip(sLevel) == null || Plugin.SpecialHost(sLevel) == null
-                    || CustomClips.Clip(VideoHit.SpecialClip(sLevel)) == null)
+                if (VideoHit.SpecialClip(special) == null || Plugin.SpecialHost(special) == null
+                    || CustomClips.Clip(VideoHit.SpecialClip(special)) == null)
                 {
                     name = Plugin.IgnoredTrigger;
                     return;
                 }
-                ComboState.BeginSpecial(__instance, sLevel);
+                ComboState.BeginSpecial(__instance, special);
                 if (Refs.AnimatorOf != null)
                     CustomClips.Apply(Refs.AnimatorOf(__instance), on: true,
                         freeHand: LeftHandEmpty(__instance), throwing: false,
                         torch: LeftHandTorch(__instance), guard: false);
                 // The game then sets the host trigger, which now plays the special clip.
-                name = Plugin.SpecialHost(sLevel);
+                name = Plugin.SpecialHost(special);
                 return;
             }
 
